@@ -1,0 +1,77 @@
+using System.Net;
+using System.IO;
+using System.Xml;
+namespace Gartelio.SGP.LeitordeProvas
+{
+    public static class Versao
+    {
+
+        /// <summary>
+        /// Returns the open response stream; the response is not disposed, so the caller depends on
+        /// the stream being read and released.
+        /// </summary>
+        public static Stream GetVersionData(string version)
+        {
+            var request = WebRequest.Create(string.Format(@"https://updates.example/app/SGPUpdater/Updater.aspx?i=0&v={0}", version));
+
+  
+            var response = request.GetResponse();
+            var stream = response.GetResponseStream();
+
+            return stream;
+        }
+
+        /// <summary>
+        /// Each Get method makes its own request, so reading version, required flag and url costs
+        /// three round trips that may disagree.
+        /// </summary>
+        public static string GetVersion(string currentVersion)
+        {
+            var stream = GetVersionData(currentVersion);
+
+            var xml = new XmlDocument();
+            // No resolver, so external entities and DTDs in the reply are not fetched.
+            xml.XmlResolver = null;
+            xml.Load(stream);
+
+            // A reply without this node gives null and a NullReferenceException.
+            var versionNode = xml.SelectSingleNode("/updater/version");
+            return versionNode.InnerText.ToString();
+        }
+
+        public static bool GetRequired(string currentVersion)
+        {
+            var stream = GetVersionData(currentVersion);
+
+            var xml = new XmlDocument();
+            xml.XmlResolver = null;
+            xml.Load(stream);
+
+            var versionNode = xml.SelectSingleNode("/updater/required");
+            string Requerido = versionNode.InnerText.ToString();
+
+            // Only the exact text "1" means an update is required.
+            if (Requerido == "1")
+            {
+                return true;
+            }
+            else
+            {
+                return false;
+            }
+
+        }
+
+        public static string GetUrl(string currentVersion)
+        {
+            var stream = GetVersionData(currentVersion);
+
+            var xml = new XmlDocument();
+            xml.XmlResolver = null;
+            xml.Load(stream);
+
+            var versionNode = xml.SelectSingleNode("/updater/url");
+            return versionNode.InnerText.ToString();
+        }
+    }
+}
