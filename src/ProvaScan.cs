@@ -86,10 +86,10 @@ namespace Gartelio.SGP.LeitordeProvas
             _Label = lbl;
 
             //Botem o diretorio de leitura, processado e erro
-            DirLeitura = Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf("\\")) + "\\" + ConfigurationManager.AppSettings["dirLeitura"].ToString();
-            DirProcessado = Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf("\\")) + "\\" + ConfigurationManager.AppSettings["dirProcessado"].ToString();
-            DirErro = Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf("\\")) + "\\" + ConfigurationManager.AppSettings["dirErro"].ToString();
-            DirSeparadas = Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf("\\")) + "\\" + ConfigurationManager.AppSettings["dirSeparadas"].ToString();
+            DirLeitura = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), ConfigurationManager.AppSettings["dirLeitura"].ToString());
+            DirProcessado = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), ConfigurationManager.AppSettings["dirProcessado"].ToString());
+            DirErro = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), ConfigurationManager.AppSettings["dirErro"].ToString());
+            DirSeparadas = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), ConfigurationManager.AppSettings["dirSeparadas"].ToString());
 
             // Creating the folders here lets TratarImagem and the scan handler assume they exist.
             CriarDiretorio();
@@ -419,7 +419,7 @@ namespace Gartelio.SGP.LeitordeProvas
             //Grava com tatamento de mili segundos e sequencia aleatória
             String imageName = System.DateTime.Now.ToString("yy_MM_dd_HH_mm_ss_ffff") + GetRandomNumbers() + ".gif";
 
-            listaImagens = "Salvando imagem..." + DirLeitura + imageName + Environment.NewLine + listaImagens;
+            listaImagens = "Salvando imagem..." + Path.Combine(DirLeitura, imageName) + Environment.NewLine + listaImagens;
             _log.Text = "Escaneando as provas..." + Environment.NewLine + listaImagens;
             contImagems++;
             _log.ScrollToCaret();
@@ -432,9 +432,7 @@ namespace Gartelio.SGP.LeitordeProvas
 
             SaveOptions opt = new SaveOptions();
             opt.Format = ImageXFormat.Gif;
-            // DirLeitura has no trailing separator, so the name is joined directly to the folder
-            // path.
-            x.Save(DirLeitura + imageName, opt);
+            x.Save(Path.Combine(DirLeitura, imageName), opt);
         }
         #endregion
         #region Methods

@@ -62,10 +62,9 @@ namespace Gartelio.SGP.LeitordeProvas
 
                 //adiciona tamanho e nome do arquivo sendo enviado para o header da requisição
                 wc.Headers.Add("fileSize", fileSize.ToString());
-                // Substring keeps the last backslash, so "C:\provas\a.dat" sends "\a.dat". A name
-                // with no backslash makes Substring(-1) throw, which is reported as an upload
-                // error.
-                wc.Headers.Add("fileName", FileName.Substring(FileName.LastIndexOf("\\")));
+                // Substring keeps the last separator of this system, so "C:\provas\a.dat" sends "\a.dat"
+                // and "/provas/a.dat" sends "/a.dat".
+                wc.Headers.Add("fileName", FileName.Substring(FileName.LastIndexOf(Path.DirectorySeparatorChar)));
 
                 //preenche o objeto uri com a url do servidor
                 uri = new Uri(ConfigurationManager.AppSettings["UploadServer"]);

@@ -15,9 +15,8 @@ namespace Gartelio.SGP.LeitordeProvas
         {
             // Folder of the executable joined with the configured name; a missing key throws a
             // NullReferenceException.
-            string path = Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf("\\"))
-                + "\\" +
-                ConfigurationManager.AppSettings[key].ToString();
+            string path = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath),
+                ConfigurationManager.AppSettings[key].ToString());
             Directory.CreateDirectory(path);
             return path;
         }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.IO;
 using System.Xml;
+using System.Configuration;
 namespace Gartelio.SGP.LeitordeProvas
 {
     public static class Versao
@@ -12,7 +13,7 @@ namespace Gartelio.SGP.LeitordeProvas
         /// </summary>
         public static Stream GetVersionData(string version)
         {
-            var request = WebRequest.Create(string.Format(@"https://updates.example/app/SGPUpdater/Updater.aspx?i=0&v={0}", version));
+            var request = WebRequest.Create(string.Format(ConfigurationManager.AppSettings["UpdateServer"], version));
 
   
             var response = request.GetResponse();
