@@ -198,7 +198,21 @@ namespace PegasusImaging.WinForms.ImagXpress8
         /// </summary>
         public void ColorDepth(int bitsPerPixel, PaletteType palette, DitherType dither)
         {
-            GravarPixels(LerPixels().Select(p => Luz(p) < 128 ? Color.Black.ToArgb() : Color.White.ToArgb()).ToArray());
+            int w = _image.Bitmap.Width, h = _image.Bitmap.Height;
+            int[] px = LerPixels();
+            // Paleta de 1 bit: 0 preto, 1 branco.
+            Bitmap novo = new Bitmap(w, h, PixelFormat.Format1bppIndexed);
+            BitmapData d = novo.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
+            for (int y = 0; y < h; y++)
+            {
+                byte[] linha = new byte[d.Stride];
+                for (int x = 0; x < w; x++)
+                    if (Luz(px[y * w + x]) >= 128)
+                        linha[x >> 3] |= (byte)(0x80 >> (x & 7));
+                Marshal.Copy(linha, 0, d.Scan0 + y * d.Stride, d.Stride);
+            }
+            novo.UnlockBits(d);
+            _image.Bitmap = novo;
         }
 
         public void Dispose()
