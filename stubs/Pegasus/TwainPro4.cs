@@ -65,7 +65,7 @@ namespace PegasusImaging.WinForms.TwainPro4
             get { return Environment.GetEnvironmentVariable("SCANNER_FEEDER"); }
         }
 
-        public tagenumEvaluationMode EvalMode { get; set; }
+        public tagenumEvaluationMode EvalMode { set { } }
         public int hParentWnd { get; set; }
         public tagenumCapability Capability { get; set; }
         public tagenumCapType CapTypeOut { get; set; }
