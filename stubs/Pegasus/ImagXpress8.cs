@@ -182,7 +182,7 @@ namespace PegasusImaging.WinForms.ImagXpress8
                 {
                     if (!escuro[y * w + x])
                         continue;
-                    int vizinhos = -1;
+                    int vizinhos = -1; // o próprio pixel entra na conta abaixo
                     for (int j = Math.Max(0, y - 1); j <= Math.Min(h - 1, y + 1); j++)
                         for (int i = Math.Max(0, x - 1); i <= Math.Min(w - 1, x + 1); i++)
                             if (escuro[j * w + i])
