@@ -240,9 +240,9 @@ namespace Gartelio.SGP.LeitordeProvas
                     caminhoSave = Path.Combine(pathFileX, caminhoSave);
                     File.Move(fileSave20K, caminhoSave);
 
-                    caminhoSave = Path.GetFileName(fileSave);
-                    caminhoSave = Path.Combine(pathFileX, caminhoSave);
-                    File.Move(fileSave, caminhoSave);
+                    caminhoSave = Path.GetFileName(fileName);
+                    caminhoSave = Path.Combine(_dirSeparadas, caminhoSave);
+                    File.Move(fileName, caminhoSave);
 
                     // Newest entry goes on top of the log text.
                     listaLog = "Imagem " + fileName + fixProcessada + Environment.NewLine + listaLog;
@@ -251,8 +251,10 @@ namespace Gartelio.SGP.LeitordeProvas
                 }
                 catch (Exception err)
                 {
-                    // Replaces the whole log with this error rather than appending.
-                    _log.Text = string.Format("Imagem {0} não processada. {1} \t {2} {3}", fileName, err.Message, err.StackTrace, Environment.NewLine);
+                    // The error goes on top of the log text, like a processed page, so the next page
+                    // keeps it.
+                    listaLog = string.Format("Imagem {0} não processada. {1} \t {2} {3}", fileName, err.Message, err.StackTrace, Environment.NewLine) + listaLog;
+                    _log.Text = "Processando as imagens das provas..." + Environment.NewLine + listaLog;
                 }
                 finally
                 {

@@ -63,10 +63,13 @@ namespace Gartelio.SGP.LeitordeProvas.Testes
             foreach (string nome in new[] { "p1.gif", "p2.gif" })
                 Ajuda.SalvarPagina(Path.Combine(TConfigReader.DiretorioLeitura, nome), ImageFormat.Gif);
 
-            new ProvaScan(ref log, ref lbl).TratarImagem(false);
+            ProvaScan scan = new ProvaScan(ref log, ref lbl);
+            scan.TratarImagem(false);
 
+            Assert.Empty(Directory.GetFiles(TConfigReader.DiretorioLeitura));
             foreach (string nome in new[] { "p1.gif", "p2.gif" })
             {
+                Assert.True(File.Exists(Path.Combine(scan.DirSeparadas, nome)));
                 using (Bitmap x = new Bitmap(Path.Combine(TConfigReader.DiretorioProcessado, "X" + nome)))
                 {
                     Assert.Equal(1700, x.Width);
@@ -99,12 +102,11 @@ namespace Gartelio.SGP.LeitordeProvas.Testes
             string ruim = Path.Combine(TConfigReader.DiretorioLeitura, "ruim.gif");
             File.WriteAllText(ruim, "não é imagem");
             Ajuda.SalvarPagina(Path.Combine(TConfigReader.DiretorioLeitura, "boa.gif"), ImageFormat.Gif);
-            List<string> textos = new List<string>();
-            log.TextChanged += (s, e) => textos.Add(log.Text);
 
             new ProvaScan(ref log, ref lbl).TratarImagem(false);
 
-            Assert.Contains(textos, t => t.StartsWith("Imagem " + ruim + " não processada."));
+            Assert.Contains("Imagem " + ruim + " não processada.", log.Text);
+            Assert.True(File.Exists(ruim));
             Assert.True(File.Exists(Path.Combine(TConfigReader.DiretorioProcessado, "Xboa.gif")));
             Assert.True(File.Exists(Path.Combine(TConfigReader.DiretorioProcessado, "Cboa.gif")));
         }
