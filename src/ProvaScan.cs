@@ -435,6 +435,7 @@ namespace Gartelio.SGP.LeitordeProvas
             SaveOptions opt = new SaveOptions();
             opt.Format = ImageXFormat.Gif;
             x.Save(Path.Combine(DirLeitura, imageName), opt);
+            x.Dispose();
         }
         #endregion
         #region Methods

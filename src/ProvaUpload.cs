@@ -80,11 +80,15 @@ namespace Gartelio.SGP.LeitordeProvas
             }
             catch (Exception ex)
             {                
-                // Any failure, including config or size lookup, is rethrown with only the original
-                // message text.
+                // Any failure, including config or size lookup, is rethrown with the original
+                // message text and the original exception as inner exception.
                 throw new Exception("Erro ao enviar arquivo " + FileName + 
-                    " para o servidor " + ConfigurationManager.AppSettings["UploadServer"].ToString() 
-                    + Environment.NewLine + "Mensagem original : " + ex.Message);
+                    " para o servidor " + ConfigurationManager.AppSettings["UploadServer"] 
+                    + Environment.NewLine + "Mensagem original : " + ex.Message, ex);
+            }
+            finally
+            {
+                wc.Dispose();
             }
 
         }

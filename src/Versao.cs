@@ -8,8 +8,8 @@ namespace Gartelio.SGP.LeitordeProvas
     {
 
         /// <summary>
-        /// Returns the open response stream; the response is not disposed, so the caller depends on
-        /// the stream being read and released.
+        /// Returns the open response stream; the response is not disposed, so the caller closes
+        /// the stream to release it.
         /// </summary>
         public static Stream GetVersionData(string version)
         {
@@ -34,6 +34,7 @@ namespace Gartelio.SGP.LeitordeProvas
             // No resolver, so external entities and DTDs in the reply are not fetched.
             xml.XmlResolver = null;
             xml.Load(stream);
+            stream.Close();
 
             // A reply without this node gives null and a NullReferenceException.
             var versionNode = xml.SelectSingleNode("/updater/version");
@@ -47,6 +48,7 @@ namespace Gartelio.SGP.LeitordeProvas
             var xml = new XmlDocument();
             xml.XmlResolver = null;
             xml.Load(stream);
+            stream.Close();
 
             var versionNode = xml.SelectSingleNode("/updater/required");
             string Requerido = versionNode.InnerText.ToString();
@@ -70,6 +72,7 @@ namespace Gartelio.SGP.LeitordeProvas
             var xml = new XmlDocument();
             xml.XmlResolver = null;
             xml.Load(stream);
+            stream.Close();
 
             var versionNode = xml.SelectSingleNode("/updater/url");
             return versionNode.InnerText.ToString();
