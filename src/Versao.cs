@@ -17,9 +17,7 @@ namespace Gartelio.SGP.LeitordeProvas
 
   
             var response = request.GetResponse();
-            var stream = response.GetResponseStream();
-
-            return stream;
+            return response.GetResponseStream();
         }
 
         /// <summary>
@@ -38,7 +36,7 @@ namespace Gartelio.SGP.LeitordeProvas
 
             // A reply without this node gives null and a NullReferenceException.
             var versionNode = xml.SelectSingleNode("/updater/version");
-            return versionNode.InnerText.ToString();
+            return versionNode.InnerText;
         }
 
         public static bool GetRequired(string currentVersion)
@@ -50,8 +48,8 @@ namespace Gartelio.SGP.LeitordeProvas
             xml.Load(stream);
             stream.Close();
 
-            var versionNode = xml.SelectSingleNode("/updater/required");
-            string Requerido = versionNode.InnerText.ToString();
+            var requiredNode = xml.SelectSingleNode("/updater/required");
+            string Requerido = requiredNode.InnerText;
 
             // Only the exact text "1" means an update is required.
             if (Requerido == "1")
@@ -74,8 +72,8 @@ namespace Gartelio.SGP.LeitordeProvas
             xml.Load(stream);
             stream.Close();
 
-            var versionNode = xml.SelectSingleNode("/updater/url");
-            return versionNode.InnerText.ToString();
+            var urlNode = xml.SelectSingleNode("/updater/url");
+            return urlNode.InnerText;
         }
     }
 }
