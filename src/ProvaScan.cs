@@ -471,8 +471,8 @@ namespace Gartelio.SGP.LeitordeProvas
                 int sourceWidth = bmp1.Width;
                 int sourceHeight = bmp1.Height;
 
-                float nPercentW = ((float)novaLargura / (float)sourceWidth);
-                float nPercentH = ((float)novaAltura / (float)sourceHeight);
+                float nPercentW = (float)novaLargura / sourceWidth;
+                float nPercentH = (float)novaAltura / sourceHeight;
 
                 float nPercent = Math.Min(nPercentW, nPercentH);
 
